@@ -4,7 +4,7 @@ namespace NoahInternetUpdatePlugin
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Media.Animation;
-    using PRIVEVEX.Noah.CommonUtil;
+    using HIMSA.Noah.CommonUtil;
 
     public partial class CircularProgressBar : UserControl
     {

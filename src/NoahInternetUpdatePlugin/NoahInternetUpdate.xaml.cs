@@ -19,7 +19,6 @@ using Himsa.Noah.BusinessAPI;
 using HIMSA.Noah.CommonUtil;
 using log4net;
 using log4net.Config;
-using Microsoft.Windows.Controls;
 using NOAHConsoleLib.Common;
 using NoahSystemCS_SharedLib;
 using UserManager;
