@@ -86,7 +86,7 @@ namespace NoahInternetUpdatePlugin
                 // Creating the IDictionary to set the port on the channel instance.
                 Hashtable ipcProps = new Hashtable();
                 ipcProps["name"] = "ipc";
-                ipcProps["port"] = 0; // dynamically assign 
+                ipcProps["portName"] = Guid.NewGuid().ToString(); // a port of its own, to receive the callbacks
                 ipcCh = new IpcChannel(ipcProps, null, serverProv);
 
                 // Register the channel.
