@@ -1825,7 +1825,7 @@ namespace NoahInternetUpdatePlugin
                 }
                 if (_isRunningLocalDistPoint)
                 {
-                    grpInternetUpdate.Content = Text.Get("InternetUpdatePlugInRes:InternetUpdates");
+                    grpInternetUpdate.Header = Text.Get("InternetUpdatePlugInRes:InternetUpdates");
                     _isRunningLocalDistPoint = false;
                     _ServerObj.StopLocalHttpServer();
                 }
@@ -1839,7 +1839,7 @@ namespace NoahInternetUpdatePlugin
                         _RemoteHttpServerPath = @"http://" + Environment.MachineName + ":8080/noah4";
                         _ServerObj.StartLocalHttpServer(_LocalHttpServerPath);
                         bntSave_Click(sender, e);
-                        grpInternetUpdate.Content = Text.Get("InternetUpdatePlugInRes:SetLocalDistPoint");
+                        grpInternetUpdate.Header = Text.Get("InternetUpdatePlugInRes:SetLocalDistPoint");
                         _isRunningLocalDistPoint = true;
                     }
                 }
