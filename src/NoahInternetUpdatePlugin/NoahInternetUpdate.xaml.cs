@@ -1483,7 +1483,7 @@ namespace NoahInternetUpdatePlugin
             if (_log.IsDebugEnabled) _log.DebugFormat("ProgName: {0} downloadfolder: {1}", progName, _DownloadFolder);
             if (progName.ToUpper() == "NOAH 4")
             {
-                progName = @"\" + buildNumber + @"\" + "Setup.exe";
+                progName = buildNumber + @"\" + "Setup.exe";
             }
             else
             {
@@ -1759,6 +1759,8 @@ namespace NoahInternetUpdatePlugin
             chkAutomaticInternetUpdate.IsEnabled = value;
             txtLocation2.IsEnabled = value;
             ProgramInstalled.IsEnabled = value;
+            LocalDistPoint.IsEnabled = value;
+            Add.IsEnabled = value;
         }
 
         #region Local (2) dist point
