@@ -15,7 +15,7 @@ namespace NoahUpdateService
     {
         private const string NoahProduct = "Noah 4";
         private readonly string _updateFolder;
-        private readonly BusinessAPI _businessAPI = new BusinessAPI();
+        private static readonly BusinessAPI _businessAPI = new BusinessAPI();
         private HttpListener _httpListener;
 
         public NoahDownloadRemoteObj(string updateFolder)
@@ -190,7 +190,7 @@ namespace NoahUpdateService
             callback.Callback("Result download finished Ok");
         }
 
-        private void SaveConfiguration(string scope, string property, string value)
+        public static void SaveConfiguration(string scope, string property, string value)
         {
             var data = new Noah4ConfigurationDataByPropertyValue { Scope = scope + "_" + property, Property = property, Value = value };
             object command = new Noah4SystemCommand { Command = Noah4SystemCommandEnum.SetConfigByScopeData, Data = data };
@@ -199,7 +199,7 @@ namespace NoahUpdateService
             _businessAPI.HandleNoahDataWrapper(ref command);
         }
 
-        private string GetConfiguration(string scope, string property)
+        public static string GetConfiguration(string scope, string property)
         {
             object command = new Noah4SystemCommand
                              {

@@ -4,8 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Himsa.Noah.BusinessAPI;
-using NoahSystemCS_SharedLib;
+using NoahUpdateService;
 using Xunit;
 
 namespace NoahInternetUpdatePlugin.Tests
@@ -37,27 +36,6 @@ namespace NoahInternetUpdatePlugin.Tests
             Assert.True(ready.Wait(TimeSpan.FromSeconds(60)) && ready.Result != null, "the update service did not start");
         }
 
-        public static void SaveConfiguration(string scope, string property, string value)
-        {
-            object command = new Noah4SystemCommand
-                             {
-                                 Command = Noah4SystemCommandEnum.SetConfigByScopeAndPropertyData,
-                                 Data = new Noah4ConfigurationDataByPropertyValue { Scope = scope + "_" + property, Property = property, Value = value }
-                             };
-            new BusinessAPI().HandleNoahDataWrapper(ref command);
-        }
-
-        public static string GetConfiguration(string scope, string property)
-        {
-            object command = new Noah4SystemCommand
-                             {
-                                 Command = Noah4SystemCommandEnum.GetProperty,
-                                 Data = new Noah4ConfigurationDataByPropertyValue { Scope = scope + "_" + property }
-                             };
-            new BusinessAPI().HandleNoahDataWrapper(ref command);
-            return command == null ? null : ((Noah4ConfigurationDataByPropertyValue[])command)[0].Value;
-        }
-
         public void Dispose()
         {
             _service.Kill();
@@ -78,23 +56,23 @@ namespace NoahInternetUpdatePlugin.Tests
         {
             _fixture = fixture;
             _client.MessageFromService += message => { lock (_messages) _messages.Add(message); };
-            UpdateServiceFixture.SaveConfiguration("UseInternetUpdate", "DownloadFolder", Path.Combine(fixture.Root, "downloads"));
+            NoahDownloadRemoteObj.SaveConfiguration("UseInternetUpdate", "DownloadFolder", Path.Combine(fixture.Root, "downloads"));
         }
 
         [Fact]
         public void CheckFindsNewerNoahAndModuleBuilds()
         {
-            UpdateServiceFixture.SaveConfiguration("UseInternetUpdate", "NoahModules", "7;Fitting;1.2.3;8;Hearing;3.0.0");
+            NoahDownloadRemoteObj.SaveConfiguration("UseInternetUpdate", "NoahModules", "7;Fitting;1.2.3;8;Hearing;3.0.0");
 
             Assert.True(_client.IsWebServiceRunning());
             Assert.Equal(2, _client.CheckForNewUpdates());
 
-            Assert.Equal("Noah 4", UpdateServiceFixture.GetConfiguration("NewNoah", "ProductName"));
-            Assert.Equal("4.11.0", UpdateServiceFixture.GetConfiguration("NewNoah", "BuildNumber"));
-            Assert.Equal("Fitting", UpdateServiceFixture.GetConfiguration("Fitting", "ProductName"));
-            Assert.Equal("1.2.4", UpdateServiceFixture.GetConfiguration("Fitting", "BuildNumber"));
-            Assert.Equal("True", UpdateServiceFixture.GetConfiguration("Fitting", "NewVersion"));
-            Assert.Null(UpdateServiceFixture.GetConfiguration("Other", "BuildNumber"));
+            Assert.Equal("Noah 4", NoahDownloadRemoteObj.GetConfiguration("NewNoah", "ProductName"));
+            Assert.Equal("4.11.0", NoahDownloadRemoteObj.GetConfiguration("NewNoah", "BuildNumber"));
+            Assert.Equal("Fitting", NoahDownloadRemoteObj.GetConfiguration("Fitting", "ProductName"));
+            Assert.Equal("1.2.4", NoahDownloadRemoteObj.GetConfiguration("Fitting", "BuildNumber"));
+            Assert.Equal("True", NoahDownloadRemoteObj.GetConfiguration("Fitting", "NewVersion"));
+            Assert.Null(NoahDownloadRemoteObj.GetConfiguration("Other", "BuildNumber"));
         }
 
         [Fact]
