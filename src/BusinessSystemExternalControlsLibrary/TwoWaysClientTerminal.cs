@@ -43,7 +43,7 @@ namespace NoahInternetUpdatePlugin
         {            
             // first passed object is used to receive the responses
             BinaryServerFormatterSinkProvider ServerFormatterSink = new BinaryServerFormatterSinkProvider();
-            ServerFormatterSink.TypeFilterLevel = TypeFilterLevel.Full;
+            ServerFormatterSink.TypeFilterLevel = TypeFilterLevel.Low;
             BinaryClientFormatterSinkProvider ClientFormatterSink = new BinaryClientFormatterSinkProvider();
             IDictionary properties = new Hashtable();
             properties["name"] = tcpChannelName;

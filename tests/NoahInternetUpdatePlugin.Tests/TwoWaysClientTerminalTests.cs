@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Security;
 using Xunit;
 
 namespace NoahInternetUpdatePlugin.Tests
@@ -14,6 +15,41 @@ namespace NoahInternetUpdatePlugin.Tests
         public string Greet(string name)
         {
             return "Hello " + name;
+        }
+    }
+
+    /// <summary>
+    /// An object that a peer reaches over a client's callback channel
+    /// </summary>
+    public class Receiver : MarshalByRefObject
+    {
+        public object Received;
+
+        public void Take(object value)
+        {
+            Received = value;
+        }
+
+        /// <summary>
+        /// A peer hands the receiver, published on the channel, first a string, then an object reference
+        /// </summary>
+        public static void AssertChannelTakesPlainValuesOnly(IChannelReceiver channel)
+        {
+            var receiver = new Receiver();
+            var uri = "Receiver" + Guid.NewGuid().ToString("N");
+            RemotingServices.Marshal(receiver, uri);
+            try
+            {
+                var peer = (Receiver)Activator.GetObject(typeof(Receiver), channel.GetUrlsForUri(uri)[0]);
+                peer.Take("plain");
+                Assert.Equal("plain", receiver.Received);
+                Assert.Throws<SecurityException>(() => peer.Take(new Greeter()));
+                Assert.Equal("plain", receiver.Received);
+            }
+            finally
+            {
+                RemotingServices.Disconnect(receiver);
+            }
         }
     }
 
@@ -46,6 +82,21 @@ namespace NoahInternetUpdatePlugin.Tests
             {
                 RemotingServices.Disconnect(served);
                 ChannelServices.UnregisterChannel(server);
+            }
+        }
+
+        [Fact]
+        public void CallbackChannelTakesNoObjectReferences()
+        {
+            var terminal = new TwoWaysClientTerminal();
+            terminal.Connect<Greeter>("localhost", 1, "Greeter", "callbackClient");
+            try
+            {
+                Receiver.AssertChannelTakesPlainValuesOnly((IChannelReceiver)ChannelServices.GetChannel("callbackClient"));
+            }
+            finally
+            {
+                terminal.Disconnect();
             }
         }
     }
