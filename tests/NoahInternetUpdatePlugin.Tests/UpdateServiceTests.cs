@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting.Channels;
 using System.Threading.Tasks;
 using NoahUpdateService;
 using Xunit;
@@ -96,6 +97,20 @@ namespace NoahInternetUpdatePlugin.Tests
             Assert.DoesNotContain(":", _messages.Last());
             Assert.NotEqual(FinishedOk, _messages.Last());
             Assert.False(File.Exists(Path.Combine(_fixture.Root, "downloads", "Fitting", "9.9.9", "setup.exe")));
+        }
+
+        [Fact]
+        public void CallbackChannelTakesNoObjectReferences()
+        {
+            _client.SetUpRemoting();
+            try
+            {
+                Receiver.AssertChannelTakesPlainValuesOnly((IChannelReceiver)ChannelServices.GetChannel("ipc"));
+            }
+            finally
+            {
+                _client.CloseRemoting();
+            }
         }
 
         [Fact]

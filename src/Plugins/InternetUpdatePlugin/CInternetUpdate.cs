@@ -78,7 +78,7 @@ namespace NoahInternetUpdatePlugin
             {
                 BinaryServerFormatterSinkProvider serverProv = //Provides the message dispatch logic
                     new BinaryServerFormatterSinkProvider();
-                serverProv.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+                serverProv.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
                 BinaryClientFormatterSinkProvider clientProv =
                     new BinaryClientFormatterSinkProvider();
