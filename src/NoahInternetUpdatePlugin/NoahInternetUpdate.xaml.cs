@@ -592,7 +592,7 @@ namespace NoahInternetUpdatePlugin
                     if (_log.IsDebugEnabled) _log.DebugFormat("IsModuleInstalled Module.name {0} ", module.Name);
                     if (module.Name.ToUpper() == prgName.ToUpper() && module.ModuleVersionNumber.Length > 5)
                     {
-                        str = module.ModuleVersionNumber.Remove(5);
+                        str = GetBuildNumber(module.ModuleVersionNumber);
                         if (str == buildNo) return true;
                     }
                 }
@@ -629,7 +629,7 @@ namespace NoahInternetUpdatePlugin
                             buildn = module.ModuleVersionNumber;
                             if (module.ModuleVersionNumber.Length > 5)
                             {
-                                buildn = module.ModuleVersionNumber.Remove(5);
+                                buildn = GetBuildNumber(module.ModuleVersionNumber);
                             }
                         }
                         SaveConfiguration(module.Name, "BuildNumber", buildn);
@@ -648,15 +648,10 @@ namespace NoahInternetUpdatePlugin
                         var arrVal = strVal.Split(sp);
                         if (arrVal.Length == 3)
                         {
-                            var val1 = arrVal[0] + arrVal[1] + arrVal[2];
                             if (module.ModuleVersionNumber != null)
                             {
-                                var modVal = module.ModuleVersionNumber.Split(sp);
-                                var modVal1 = modVal[0] + modVal[1] + modVal[2];
-                                var val11 = int.Parse(modVal1);
-                                var val12 = int.Parse(val1);
-                                if (_log.IsDebugEnabled) _log.DebugFormat("Val2: {0} Val1: {1} ", val12, val11);
-                                if (val12 > val11)
+                                if (_log.IsDebugEnabled) _log.DebugFormat("Val2: {0} Val1: {1} ", strVal, module.ModuleVersionNumber);
+                                if (GetLastestNumber(module.ModuleVersionNumber, strVal))
                                 {
                                     GetConfiguration(module.Name, "ProductName", ref value);
                                     var prgName = Convert.ToString(value);
@@ -676,7 +671,7 @@ namespace NoahInternetUpdatePlugin
                         var moduleVersionNumber = module.ModuleVersionNumber;
                         if (module.ModuleVersionNumber.Length > 5)
                         {
-                            moduleVersionNumber = module.ModuleVersionNumber.Remove(5);
+                            moduleVersionNumber = GetBuildNumber(module.ModuleVersionNumber);
                         }
                         installedModules += module.ModuleID + ";" + module.Name + ";" + moduleVersionNumber;
                     }
@@ -834,8 +829,8 @@ namespace NoahInternetUpdatePlugin
             char[] sep = {'.'};
             var localNoahVersionNumbers = localNoahVersion.Split(sep, 4);
             var downloadedNoahVersionNumbers = downloadedNoahVersion.Split(sep, 4);
-            var v1 = 0;
-            var v2 = 0;
+            var v1 = 0L;
+            var v2 = 0L;
             var count = 0;
             foreach (var dVersionNumber in downloadedNoahVersionNumbers)
             {
@@ -843,7 +838,7 @@ namespace NoahInternetUpdatePlugin
                 if (int.TryParse(dVersionNumber, out val))
                 {
                     // could parse parameter 
-                    v1 += val;
+                    v1 += val * (long)Math.Pow(100000, 2 - count);
                 }
                 ++count;
                 if (count == 3)
@@ -858,10 +853,10 @@ namespace NoahInternetUpdatePlugin
                 if (int.TryParse(lVersionNumber, out val))
                 {
                     // could parse parameter 
-                    v2 += val;
+                    v2 += val * (long)Math.Pow(100000, 2 - count);
                 }
                 ++count;
-                if (count == 2)
+                if (count == 3)
                 {
                     break;
                 }
@@ -874,6 +869,15 @@ namespace NoahInternetUpdatePlugin
             }
 
             return retBool;
+        }
+
+        /// <summary>
+        ///     the first three parts of a version number, as build numbers are written
+        /// </summary>
+        private static string GetBuildNumber(string versionNumber)
+        {
+            var parts = versionNumber.Split('.');
+            return string.Join(".", parts, 0, Math.Min(3, parts.Length));
         }
 
         private void GetDatabaseValues()
@@ -1459,6 +1463,7 @@ namespace NoahInternetUpdatePlugin
         private List<InternetUpdatable> GetListOfSelectedProgramsToUpdate()
         {          
             var retInternetList = new List<InternetUpdatable>();
+            _internetUpdatable = null;
             try
             {
                 foreach (InternetUpdatable item in ProgramInstalled.Items)
@@ -1619,6 +1624,10 @@ namespace NoahInternetUpdatePlugin
                                                 {
                                                     _log.DebugFormat("Enter: {0}", MethodInfo.GetCurrentMethod().Name);
                                                 }
+                                                if (_internetUpdatable == null)
+                                                {
+                                                    return;
+                                                }
                                                 if (_internetUpdatable.PrgName.ToUpper() == "NOAH 4")
                                                 {
                                                     SaveConfiguration("LastNoahVersion", "LastInstalledVersion", _buildNumber);
@@ -1702,7 +1711,7 @@ namespace NoahInternetUpdatePlugin
             {
                 foreach (InternetUpdatable b in ProgramInstalled.Items)
                 {
-                    if (b.Selected && item.PrgName != b.PrgName && item.Build != b.Build)
+                    if (b.Selected && (item.PrgName != b.PrgName || item.Build != b.Build))
                     {
                         b.Selected = false;
                     }
