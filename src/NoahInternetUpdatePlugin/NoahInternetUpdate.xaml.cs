@@ -1772,7 +1772,7 @@ namespace NoahInternetUpdatePlugin
             Add.IsEnabled = value;
         }
 
-        #region Local (2) dist point
+        #region Local dist point
 
         private void GetLocalHttpServer()
         {
