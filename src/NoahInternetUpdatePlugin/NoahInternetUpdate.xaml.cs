@@ -429,8 +429,7 @@ namespace NoahInternetUpdatePlugin
                     {
                         _log.DebugFormat("Enter: {0}", MethodInfo.GetCurrentMethod().Name);
                     }
-                    var Result = new List<SubItem>();
-                    return Result;
+                    return new List<SubItem>();
                 }
                 catch (Exception exp)
                 {
@@ -540,9 +539,8 @@ namespace NoahInternetUpdatePlugin
         private string GetNoahVersion()
         {
             _NoahProperties = BusinessAPI.GetNoahProperties();
-            string NoahVersion = _NoahProperties.ClientVersion.FileMajorPart + "." + _NoahProperties.ClientVersion.FileMinorPart + "." +
-                                 _NoahProperties.ClientVersion.FileBuildPart;
-            return NoahVersion;
+            return _NoahProperties.ClientVersion.FileMajorPart + "." + _NoahProperties.ClientVersion.FileMinorPart + "." +
+                   _NoahProperties.ClientVersion.FileBuildPart;
         }
 
         private void GetAllModulesInDb()
@@ -754,9 +752,7 @@ namespace NoahInternetUpdatePlugin
                     }
                     if (GetLastestNumber(GetNoahVersion(), _buildNumber))
                     {
-                        var buildNumberNumeric = _buildNumber;
-                        var progName = "Noah4";
-                        buildNumberNumeric = CompareBuildNumbers(_BuildNumbers[0]);
+                        var buildNumberNumeric = CompareBuildNumbers(_BuildNumbers[0]);
                         internetUpdatable.Build = buildNumberNumeric;
                         if (_ProductNames != null)
                         {
@@ -764,7 +760,7 @@ namespace NoahInternetUpdatePlugin
                         }
                         else
                         {
-                            internetUpdatable.PrgName = progName;
+                            internetUpdatable.PrgName = "Noah4";
                         }
                         internetUpdatable.Selected = selected;
                         if (!isDownloaded(internetUpdatable.PrgName, buildNumberNumeric))
@@ -804,7 +800,6 @@ namespace NoahInternetUpdatePlugin
 
         private string CompareBuildNumbers(string dBBuildNumber)
         {
-            var retVal = _buildNumber;
             char[] sp = {'.'};
             var dbNumArr = dBBuildNumber.Split(sp);
             var localNumArr = _buildNumber.Split(sp);
@@ -820,12 +815,11 @@ namespace NoahInternetUpdatePlugin
             {
                 return dBBuildNumber;
             }
-            return retVal;
+            return _buildNumber;
         }
 
         private bool GetLastestNumber(string localNoahVersion, string downloadedNoahVersion)
         {
-            var retBool = true;
             char[] sep = {'.'};
             var localNoahVersionNumbers = localNoahVersion.Split(sep, 4);
             var downloadedNoahVersionNumbers = downloadedNoahVersion.Split(sep, 4);
@@ -868,7 +862,7 @@ namespace NoahInternetUpdatePlugin
                 return false;
             }
 
-            return retBool;
+            return true;
         }
 
         /// <summary>
@@ -888,7 +882,7 @@ namespace NoahInternetUpdatePlugin
                 {
                     _log.DebugFormat("Enter: {0}", MethodInfo.GetCurrentMethod().Name);
                 }
-                var Prop = new object();
+                object Prop = null;
                 foreach (var propertyInfo in _propertyInfos)
                 {
                     Prop = null;
@@ -1308,9 +1302,7 @@ namespace NoahInternetUpdatePlugin
 
         private object GetConfiguration(string scope, string property)
         {
-            object o = null;
-
-            return o;
+            return null;
         }
 
         #region Button and other Event handlers
@@ -1578,8 +1570,7 @@ namespace NoahInternetUpdatePlugin
                                 }
                                 else
                                 {
-                                    var ans = MessageBoxResult.No;
-                                    ans = MessageBoxResult.Yes;
+                                    var ans = MessageBoxResult.Yes;
                                     if (ans == MessageBoxResult.Yes)
                                     {
                                         _RemoteHttpServerPath = _RemoteHttpServerPath + "/" + ToInstall.Build;
