@@ -1321,8 +1321,8 @@ namespace NoahInternetUpdatePlugin
                     _log.DebugFormat("Enter: {0}", MethodInfo.GetCurrentMethod().Name);
                 }
                 Mouse.OverrideCursor = Cursors.Wait;
-                var ans1 = chkAutomaticInternetUpdate.IsChecked;
-                if (!ans1.GetValueOrDefault() && ans1.HasValue)
+                var useInternetUpdate = chkAutomaticInternetUpdate.IsChecked;
+                if (!useInternetUpdate.GetValueOrDefault() && useInternetUpdate.HasValue)
                 {
                     Mouse.OverrideCursor = Cursors.Arrow;
                     CustomMessageBox.Show(Text.Get("InternetUpdatePlugInRes:AutoCheckNoSelected"), Text.Get("InternetUpdatePlugInRes:AutoCheckNoSelectedCaption"),
@@ -1646,8 +1646,8 @@ namespace NoahInternetUpdatePlugin
                     _log.DebugFormat("Enter: {0}", MethodInfo.GetCurrentMethod().Name);
                 }
                 Mouse.OverrideCursor = Cursors.Wait;
-                var ans2 = chkAutomaticInternetUpdate.IsChecked;
-                if (!ans2.GetValueOrDefault() && ans2.HasValue)
+                var useInternetUpdate = chkAutomaticInternetUpdate.IsChecked;
+                if (!useInternetUpdate.GetValueOrDefault() && useInternetUpdate.HasValue)
                 {
                     Mouse.OverrideCursor = Cursors.Arrow;
                     CustomMessageBox.Show(Text.Get("InternetUpdatePlugInRes:AutoCheckNoSelected"), Text.Get("InternetUpdatePlugInRes:AutoCheckNoSelectedCaption"),
