@@ -98,15 +98,11 @@ namespace NoahInternetUpdatePlugin
 
         private string CalcTransferRate(double transferred)
         {
-            string transferRate = string.Empty;
-
             TimeSpan ts = DateTime.Now - _StartTime;
 
             double seconds = ts.TotalSeconds;
 
-            transferRate = Math.Round((transferred / seconds), 0).ToString();
-
-            return transferRate;
+            return Math.Round(transferred / seconds, 0).ToString();
         }
 
         private DateTime _StartTime;

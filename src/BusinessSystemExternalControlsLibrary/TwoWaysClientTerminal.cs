@@ -29,9 +29,7 @@ namespace NoahInternetUpdatePlugin
 
             string Url = String.Format("tcp://{0}:{1}/{2}", serverName, port, distributedObjectName);
 
-            T RemoteObject = (T)Activator.GetObject(typeof(T), Url);
-
-            return RemoteObject;
+            return (T)Activator.GetObject(typeof(T), Url);
         }
 
 

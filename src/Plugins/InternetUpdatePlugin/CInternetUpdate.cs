@@ -139,10 +139,7 @@ namespace NoahInternetUpdatePlugin
                 }
                 if (_ServerObj != null)
                 {
-
-                    int tmp = _ServerObj.CheckForNewUpdates();
-
-                    retVal = tmp;
+                    retVal = _ServerObj.CheckForNewUpdates();
                 }
             }
             finally
