@@ -88,11 +88,11 @@ namespace NoahInternetUpdatePlugin
             {
                 progressDownload.IsIndeterminate = false;
 
-                double tt = Math.Round(dtot / 1024, 0);
-                double tr = Math.Round(dtransfer / 1024, 0);
+                double totalKB = Math.Round(dtot / 1024, 0);
+                double transferredKB = Math.Round(dtransfer / 1024, 0);
 
-                SetDown = Text.Get("InternetUpdatePlugInRes:Downloaded") + " " + tr  + Text.Get("InternetUpdatePlugInRes:KBOf")+ " " + tt + Text.Get("InternetUpdatePlugInRes:KB");
-                SetTransfereRate = Text.Get("InternetUpdatePlugInRes:TransferRate") + " " + CalcTransferRate(tr) + " " + Text.Get("InternetUpdatePlugInRes:KbSec");
+                SetDown = Text.Get("InternetUpdatePlugInRes:Downloaded") + " " + transferredKB  + Text.Get("InternetUpdatePlugInRes:KBOf")+ " " + totalKB + Text.Get("InternetUpdatePlugInRes:KB");
+                SetTransfereRate = Text.Get("InternetUpdatePlugInRes:TransferRate") + " " + CalcTransferRate(transferredKB) + " " + Text.Get("InternetUpdatePlugInRes:KbSec");
             }
         }
 
